@@ -99,8 +99,11 @@ namespace Tests
                 later = EditorHost.CreateWindow("Edit", "");
                 EditorHost.SetActiveWindow(later);
                 EditorHost.SetWindowText(later, "Unwatched");
-                // load() runs once per process, so the hook is put back for the other tests.
-                typeof(WEInit).GetMethod("SetWindowCreateHook", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+                // load() runs once per process, so a removed hook is put back for the other tests.
+                if (Recorder.About(later).Count == 0)
+                {
+                    typeof(WEInit).GetMethod("SetWindowCreateHook", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+                }
             });
             Assert.Empty(Recorder.About(mainWindow));
             Assert.Empty(Recorder.About(later));
