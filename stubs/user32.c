@@ -80,19 +80,16 @@ intptr_t SetWindowLong(intptr_t hWnd, int index, intptr_t value)
 
 int CallWindowProc(intptr_t proc, intptr_t hWnd, int msg, int wParam, int lParam) { return ((WndProc)proc)(hWnd, msg, wParam, lParam); }
 
-int GetClassName(intptr_t hWnd, char *buffer, int max)
+static int copyText(const char *text, char *buffer, int max)
 {
-    strncpy(buffer, windows[hWnd].className, max);
+    strncpy(buffer, text, max);
     buffer[max - 1] = 0;
     return strlen(buffer);
 }
 
-int GetWindowText(intptr_t hWnd, char *buffer, int max)
-{
-    strncpy(buffer, windows[hWnd].title, max);
-    buffer[max - 1] = 0;
-    return strlen(buffer);
-}
+int GetClassName(intptr_t hWnd, char *buffer, int max) { return copyText(windows[hWnd].className, buffer, max); }
+
+int GetWindowText(intptr_t hWnd, char *buffer, int max) { return copyText(windows[hWnd].title, buffer, max); }
 
 int GetWindowTextLength(intptr_t hWnd) { return strlen(windows[hWnd].title); }
 
