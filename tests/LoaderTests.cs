@@ -71,6 +71,31 @@ namespace Tests
         }
 
         [Fact]
+        public void APluginNotYetRegisteredIsPassedOverWhenAWindowComesAndGoes()
+        {
+            IList plugins = (IList)typeof(WEInit).GetField("plugins", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            MyCoolPlugin unregistered = new MyCoolPlugin();
+            IntPtr box = IntPtr.Zero;
+            // As in load(), where a plugin's register handler opens a box before the next plugin is registered.
+            plugins.Add(unregistered);
+            try
+            {
+                Editor.Run(delegate
+                {
+                    box = EditorHost.CreateWindow("#32770", "");
+                    EditorHost.SetActiveWindow(box);
+                    EditorHost.SetWindowText(box, "Hello WorldEdit!");
+                    EditorHost.DestroyWindow(box);
+                });
+            }
+            finally
+            {
+                plugins.Remove(unregistered);
+            }
+            Assert.Equal(new string[] { "created #32770|Hello WorldEdit!|" + box, "destroyed #32770|Hello WorldEdit!|" + box }, Recorder.About(box));
+        }
+
+        [Fact]
         public void AWindowIsSubclassedOnceAndWatchedFromItsFirstActivation()
         {
             IntPtr window = IntPtr.Zero;

@@ -158,7 +158,12 @@ public class WEInit
         {
             foreach( IWePlugin plugin in plugins )
             {
-                plugin.Notifier._fireWindowCreated(cText,wText,hWnd);
+                // load() registers plugins one by one, so a window can come and go while a later
+                // plugin has no notifier yet.
+                if (plugin.Notifier != null)
+                {
+                    plugin.Notifier._fireWindowCreated(cText,wText,hWnd);
+                }
             }
         }
 
@@ -178,7 +183,10 @@ public class WEInit
             string wText = GetText(wParam);                            
             foreach (IWePlugin plugin in plugins)
             {
-                plugin.Notifier._fireWindowDestroyed(cName,wText,wParam);
+                if (plugin.Notifier != null)
+                {
+                    plugin.Notifier._fireWindowDestroyed(cName,wText,wParam);
+                }
             }
         }
  
