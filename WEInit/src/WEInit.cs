@@ -36,7 +36,7 @@ public class WEInit
         public const int HCBT_CREATEWND = 3;
         public const int HCBT_DESTROYWND = 4;
         public delegate int HookProc(int code, IntPtr wParam, IntPtr lParam);
-        private static IntPtr oldhook;
+        private static IntPtr hook;
         private static HookProc hookProc;
         private struct CREATESTRUCT
         {
@@ -81,17 +81,17 @@ public class WEInit
         public static extern int GetWindowTextLength(IntPtr hWnd);
         private static void SubclassHWnd(IntPtr hWnd)
         {
-            bool n = false;
+            bool subclassed = false;
                 // Windows are activated many times, so an already subclassed handle is skipped
                 // rather than chained onto itself.
                 foreach (window wnd in wndProcs)
                 {
                     if (wnd.hWnd == hWnd)
                     {
-                        n = true;
+                        subclassed = true;
                     }
                 }
-                if (!n)
+                if (!subclassed)
                 {
                     window wnd = new window();
                     wnd.hWnd = hWnd;
@@ -123,14 +123,14 @@ public class WEInit
             switch (Msg)
             {
                 case WM_SETTEXT:
-                    string cText = GetCName(hWnd);
+                    string cName = GetCName(hWnd);
                     string wText="";
                         // lParam of WM_SETTEXT points at the new title; it is read as ANSI because
                         // the subclass was installed through the ANSI SetWindowLong.
                         wText = Marshal.PtrToStringAnsi((IntPtr)lParam);
                         // A title arriving is what plugins see as "window created", so a window
                         // whose title is set twice notifies plugins twice.
-                        callWindowCreateForAllPlugins(cText, wText, hWnd);
+                        callWindowCreateForAllPlugins(cName, wText, hWnd);
                     break;
             }
             // Every message, including WM_SETTEXT, still goes to the previous procedure so the
@@ -149,12 +149,12 @@ public class WEInit
 
         public static string GetCName(IntPtr hWnd)
         {
-            System.Text.StringBuilder ClassName = new System.Text.StringBuilder(100);            
-            GetClassName(hWnd, ClassName, ClassName.Capacity);
-            return ClassName.ToString();
+            System.Text.StringBuilder className = new System.Text.StringBuilder(100);            
+            GetClassName(hWnd, className, className.Capacity);
+            return className.ToString();
         }
 
-        private static void callWindowCreateForAllPlugins(string cText,string wText,IntPtr hWnd)
+        private static void callWindowCreateForAllPlugins(string cName,string wText,IntPtr hWnd)
         {
             foreach( IWePlugin plugin in plugins )
             {
@@ -162,30 +162,30 @@ public class WEInit
                 // plugin has no notifier yet.
                 if (plugin.Notifier != null)
                 {
-                    plugin.Notifier._fireWindowCreated(cText,wText,hWnd);
+                    plugin.Notifier._fireWindowCreated(cName,wText,hWnd);
                 }
             }
         }
 
-        private static void callWindowDestroyedForAllPlugins(IntPtr wParam)
+        private static void callWindowDestroyedForAllPlugins(IntPtr hWnd)
         {
             // The game's main window closing ends all watching: the hook is removed and plugins
             // get no destroyed notification for it.
-            string cName = GetCName(wParam);
+            string cName = GetCName(hWnd);
             if( cName == "Warcraft III")
             {
-                UnhookWindowsHookEx(oldhook);
+                UnhookWindowsHookEx(hook);
                 return;
             }
             // The old procedure is restored before plugins are told, so no further messages reach
             // MyWndProc for this handle.
-            UnSubclassWindow(wParam);
-            string wText = GetText(wParam);                            
+            UnSubclassWindow(hWnd);
+            string wText = GetText(hWnd);                            
             foreach (IWePlugin plugin in plugins)
             {
                 if (plugin.Notifier != null)
                 {
-                    plugin.Notifier._fireWindowDestroyed(cName,wText,wParam);
+                    plugin.Notifier._fireWindowDestroyed(cName,wText,hWnd);
                 }
             }
         }
@@ -211,14 +211,14 @@ public class WEInit
 
         public static void load()
         {
-            Assembly a = Assembly.GetExecutingAssembly();
-            string foldername = a.Location.Replace("file://", "");
+            Assembly loaderAssembly = Assembly.GetExecutingAssembly();
+            string foldername = loaderAssembly.Location.Replace("file://", "");
             foldername = Path.GetDirectoryName(foldername);
             string[] files = Directory.GetFiles(foldername, "*.dll");
             foreach (string file in files)
             {
-                // The editor's own library is skipped so it is not loaded as a plugin.
-                if (file != a.Location.Replace("file://", ""))
+                // The loader's own library is skipped so it is not loaded as a plugin.
+                if (file != loaderAssembly.Location.Replace("file://", ""))
                 {
                     try
                     {
@@ -260,13 +260,13 @@ public class WEInit
 
         private static void SetWindowCreateHook()
         {
-            UInt32 pid = GetCurrentThreadId();
+            UInt32 threadId = GetCurrentThreadId();
             // Kept in a static field for the same reason as newWndProc: the hook holds only a
             // native pointer to it.
             hookProc = new HookProc(HookCallback);
             // A CBT hook limited to the current thread, so only windows created on the calling
             // thread are reported.
-            oldhook = SetWindowsHookEx(HookType.WH_CBT, hookProc, IntPtr.Zero, pid);
+            hook = SetWindowsHookEx(HookType.WH_CBT, hookProc, IntPtr.Zero, threadId);
         }
 
         /// <summary>
@@ -286,7 +286,7 @@ public class WEInit
             }
             // The hook chain is always continued; returning 0 lets every activation and
             // destruction proceed.
-            CallNextHookEx(oldhook, code, wParam, lParam);
+            CallNextHookEx(hook, code, wParam, lParam);
             return 0;
         }
 }
