@@ -124,10 +124,9 @@ public class WEInit
             {
                 case WM_SETTEXT:
                     string cName = GetCName(hWnd);
-                    string wText="";
                         // lParam of WM_SETTEXT points at the new title; it is read as ANSI because
                         // the subclass was installed through the ANSI SetWindowLong.
-                        wText = Marshal.PtrToStringAnsi((IntPtr)lParam);
+                        string wText = Marshal.PtrToStringAnsi((IntPtr)lParam);
                         // A title arriving is what plugins see as "window created", so a window
                         // whose title is set twice notifies plugins twice.
                         callWindowCreateForAllPlugins(cName, wText, hWnd);
